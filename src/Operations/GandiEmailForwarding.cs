@@ -3,7 +3,6 @@ using Renrelia.Plugins.Gandi.Api;
 using Renrelia.Plugins.Gandi.Api.Wire;
 using Hostpanel.Sdk.Plugins;
 using Hostpanel.Sdk.Plugins.Enums;
-using Hostpanel.Sdk.Plugins.Errors;
 using Hostpanel.Sdk.Plugins.Registrar;
 using Hostpanel.Sdk.Plugins.Results;
 

@@ -127,13 +127,13 @@ internal sealed class GandiLiveDns
         // The new value is written before the old one is taken out, so a failure in between leaves
         // both values in the zone rather than neither.
         var added = await AddValueAsync(call, fqdn, newKey, newValue, GandiDnsValue.TtlOf(updated), ct);
-        if (added.Outcome is not (PanelOperationOutcome.Success or PanelOperationOutcome.AlreadyDone))
+        if (added.Outcome is not (PanelOperationOutcome.Done or PanelOperationOutcome.AlreadyDone))
         {
             return added;
         }
 
         var detached = await RemoveValueAsync(call, fqdn, oldKey, oldValue, ct);
-        if (detached.Outcome is not (PanelOperationOutcome.Success or PanelOperationOutcome.AlreadyDone))
+        if (detached.Outcome is not (PanelOperationOutcome.Done or PanelOperationOutcome.AlreadyDone))
         {
             return detached;
         }

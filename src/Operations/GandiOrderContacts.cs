@@ -1,7 +1,6 @@
 using Renrelia.Plugins.Gandi.Api;
 using Renrelia.Plugins.Gandi.Api.Wire;
 using Hostpanel.Sdk.Plugins.Contacts;
-using Hostpanel.Sdk.Plugins.Domains;
 using Hostpanel.Sdk.Plugins.Enums;
 using Hostpanel.Sdk.Plugins.Registrar;
 

@@ -57,7 +57,7 @@ internal sealed class GandiOrders
         {
             return ValueResult<RegistrarAvailability, RegistrarRefusalReason>.Done(new RegistrarAvailability(false)
             {
-                Reason = RegistrarAvailabilityReason.NotValid,
+                Reason = RegistrarAvailabilityReason.InvalidName,
             });
         }
 
