@@ -19,7 +19,7 @@ internal sealed class GandiFake : HttpMessageHandler, IPanelTransport
 
     public static RegistrarConnection Connection { get; } = new(Token, null, true);
 
-    public static RegistrarDomain Domain { get; } = new("example.com");
+    public static RegistrarDomain ExampleCom { get; } = new("example.com");
 
     public GandiFake On(string method, string path, HttpStatusCode status, string? json = null, long? total = null)
     {
