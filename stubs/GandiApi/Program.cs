@@ -281,12 +281,13 @@ v5.MapPost("/livedns/domains/{fqdn}/records/{name}/{type}", (string fqdn, string
         return Results.NotFound();
     }
 
-    if (domain.Records.ContainsKey(Key(name, type)))
+    var key = Key(name, type);
+    if (domain.Records.ContainsKey(key))
     {
         return Error(409, "The record set already exists.");
     }
 
-    domain.Records[Key(name, type)] = new Rrset(name.ToLowerInvariant(), type.ToUpperInvariant(), body.RrsetTtl ?? DefaultTtl, body.RrsetValues ?? []);
+    domain.Records[key] = new Rrset(name.ToLowerInvariant(), type.ToUpperInvariant(), body.RrsetTtl ?? DefaultTtl, body.RrsetValues ?? []);
     return Message("The record set is created.", StatusCodes.Status201Created);
 });
 
@@ -297,8 +298,9 @@ v5.MapPut("/livedns/domains/{fqdn}/records/{name}/{type}", (string fqdn, string 
         return Results.NotFound();
     }
 
-    var held = domain.Records.GetValueOrDefault(Key(name, type));
-    domain.Records[Key(name, type)] = new Rrset(
+    var key = Key(name, type);
+    var held = domain.Records.GetValueOrDefault(key);
+    domain.Records[key] = new Rrset(
         name.ToLowerInvariant(), type.ToUpperInvariant(), body.RrsetTtl ?? held?.RrsetTtl ?? DefaultTtl, body.RrsetValues ?? []);
     return held is null ? Message("The record set is created.", StatusCodes.Status201Created) : Message("The record set is replaced.");
 });
@@ -332,13 +334,13 @@ v5.MapPost("/email/forwards/{fqdn}", (string fqdn, Forward body) =>
 
 v5.MapPut("/email/forwards/{fqdn}/{source}", (string fqdn, string source, Forward body) =>
 {
-    var index = Held(fqdn)?.Forwards.FindIndex(f => string.Equals(f.Source, source, StringComparison.OrdinalIgnoreCase)) ?? -1;
-    if (index < 0)
+    var forwards = Held(fqdn)?.Forwards;
+    var index = forwards?.FindIndex(f => string.Equals(f.Source, source, StringComparison.OrdinalIgnoreCase)) ?? -1;
+    if (forwards is null || index < 0)
     {
         return Results.NotFound();
     }
 
-    var forwards = store.Domains[fqdn].Forwards;
     forwards[index] = forwards[index] with { Destinations = body.Destinations ?? [] };
     return Message("The forward is updated.");
 });
