@@ -15,7 +15,7 @@ internal sealed class GandiFake : HttpMessageHandler, IPanelTransport
 
     private readonly Dictionary<string, (HttpStatusCode Status, string? Json, long? Total)> _routes = [];
 
-    public List<(string Method, string Path, string Query, string? Body)> Sent { get; } = [];
+    public List<SentRequest> Sent { get; } = [];
 
     public static RegistrarConnection Connection { get; } = new(Token, null, true);
 
@@ -35,14 +35,14 @@ internal sealed class GandiFake : HttpMessageHandler, IPanelTransport
         this);
 
     /// <summary>The one request sent with <paramref name="method"/> to <paramref name="path"/>.</summary>
-    public (string Method, string Path, string Query, string? Body) Single(string method, string path) =>
+    public SentRequest Single(string method, string path) =>
         Assert.Single(Sent, sent => sent.Method == method && sent.Path == path);
 
     protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
     {
         var uri = request.RequestUri!;
         var body = request.Content is null ? null : await request.Content.ReadAsStringAsync(ct);
-        Sent.Add((request.Method.Method, uri.AbsolutePath, uri.Query, body));
+        Sent.Add(new(request.Method.Method, uri.AbsolutePath, uri.Query, body));
         var response = new HttpResponseMessage(HttpStatusCode.NotFound) { RequestMessage = request };
         if (_routes.TryGetValue(request.Method.Method + " " + uri.AbsolutePath, out var route))
         {
@@ -57,6 +57,9 @@ internal sealed class GandiFake : HttpMessageHandler, IPanelTransport
         return response;
     }
 }
+
+/// <summary>One request as the fake received it.</summary>
+internal sealed record SentRequest(string Method, string Path, string Query, string? Body);
 
 /// <summary>A logger that keeps the messages written to it.</summary>
 internal sealed class ListLogger : ILogger<GandiRegistrarPlugin>

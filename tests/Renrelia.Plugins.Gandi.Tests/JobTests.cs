@@ -22,7 +22,7 @@ public class JobTests
 
     private static readonly RegistrarDnsRecord WwwA = new(null, RegistrarDnsRecordType.A, "www", "192.0.2.1", 0, null);
 
-    internal static JsonElement Body((string Method, string Path, string Query, string? Body) sent) =>
+    internal static JsonElement Body(SentRequest sent) =>
         JsonDocument.Parse(sent.Body!).RootElement;
 
     private static GandiFake OnLiveDns() =>
