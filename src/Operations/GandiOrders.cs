@@ -296,7 +296,7 @@ internal sealed class GandiOrders
             // put in, while one still running is reported as begun so the poll carries on
             // rather than asking a second time for the same name.
             return string.Equals(step, FailedStep, StringComparison.OrdinalIgnoreCase)
-                ? ValueResult<RegistrarOrder, RegistrarRefusalReason>.Refused(RegistrarRefusalReason.YearsNotAllowed)
+                ? ValueResult<RegistrarOrder, RegistrarRefusalReason>.Refused(RegistrarRefusalReason.RegistrationFailed)
                 : ValueResult<RegistrarOrder, RegistrarRefusalReason>.AlreadyDone(new RegistrarOrder(fqdn, null, true));
         }
 

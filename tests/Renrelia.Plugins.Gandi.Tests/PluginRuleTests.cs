@@ -124,6 +124,7 @@ public class PluginRuleTests
         Assert.Equal(PanelOperationOutcome.AlreadyDone, again.Outcome);
         Assert.Equal(DateTimeOffset.Parse("2027-01-02T00:00:00Z"), again.Value!.ExpiresAt);
         Assert.Equal(PanelOperationOutcome.Refused, refused.Outcome);
+        Assert.Equal(RegistrarRefusalReason.RegistrationFailed, refused.Reason);
         Assert.DoesNotContain(held.Sent.Concat(stopped.Sent), sent => sent.Method == "POST");
     }
 

@@ -8,7 +8,7 @@ namespace Renrelia.Plugins.Gandi.Api.Wire;
 /// AuthInfo holds the transfer code and is masked when printed; absent status or autorenew keys
 /// deserialize as null.
 /// </summary>
-internal sealed record GandiDomainInfo(
+internal sealed partial record GandiDomainInfo(
     [property: JsonPropertyName("fqdn")] string Fqdn,
     [property: JsonPropertyName("dates")] GandiDomainDates Dates,
     [property: JsonPropertyName("authinfo"), SecretMember] string? AuthInfo,

@@ -7,6 +7,6 @@ namespace Renrelia.Plugins.Gandi.Api.Wire;
 /// <summary>
 /// Both the source and every destination are masked when this record is printed.
 /// </summary>
-internal sealed record GandiForward(
+internal sealed partial record GandiForward(
     [property: JsonPropertyName("source"), SecretMember] string Source,
     [property: JsonPropertyName("destinations"), SecretMember] IReadOnlyList<string> Destinations);

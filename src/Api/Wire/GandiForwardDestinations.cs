@@ -7,5 +7,5 @@ namespace Renrelia.Plugins.Gandi.Api.Wire;
 /// <summary>
 /// Carries destinations without a source; each entry is masked when printed.
 /// </summary>
-internal sealed record GandiForwardDestinations(
+internal sealed partial record GandiForwardDestinations(
     [property: JsonPropertyName("destinations"), SecretMember] IReadOnlyList<string> Destinations);

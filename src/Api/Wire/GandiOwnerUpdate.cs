@@ -7,7 +7,7 @@ namespace Renrelia.Plugins.Gandi.Api.Wire;
 /// The body of <c>PUT /v5/domain/domains/{name}/contacts/owner</c> - the owner's address, email and phone,
 /// without the names that are its identity. PII-bearing fields are masked when printed.
 /// </summary>
-internal sealed record GandiOwnerUpdate(
+internal sealed partial record GandiOwnerUpdate(
     [property: JsonPropertyName("country")] string? Country,
     [property: JsonPropertyName("email"), SecretMember] string? Email,
     [property: JsonPropertyName("streetaddr"), SecretMember] string? StreetAddr,

@@ -7,7 +7,7 @@ namespace Renrelia.Plugins.Gandi.Api.Wire;
 /// The body of <c>POST /v5/domain/transferin</c>: the name, its authorisation code (masked when printed), the
 /// four role contacts and the years to add.
 /// </summary>
-internal sealed record GandiTransferIn(
+internal sealed partial record GandiTransferIn(
     [property: JsonPropertyName("fqdn")] string Fqdn,
     [property: JsonPropertyName("authinfo"), SecretMember] string AuthInfo,
     [property: JsonPropertyName("owner")] GandiContact Owner,
