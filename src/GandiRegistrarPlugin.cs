@@ -445,7 +445,7 @@ public sealed class GandiRegistrarPlugin
             return Task.FromResult(ValueResult<RegistrarWhois, RegistrarRefusalReason>.Refused(RegistrarRefusalReason.CredentialsMissing));
         }
 
-        // An unnormalizable name is NotFound, not a refusal, matching the existing comment above.
+        // An unnormalizable name is NotFound, not a refusal.
         if (!GandiDomainName.TryNormalizeDomain(context.DomainName, out string? fqdn) || fqdn is null)
         {
             return Task.FromResult(ValueResult<RegistrarWhois, RegistrarRefusalReason>.NotFound());

@@ -6,7 +6,7 @@ using Hostpanel.Sdk.Plugins.Provisioning;
 
 namespace Renrelia.Plugins.Gandi.Api;
 
-/// <summary>The JSON HTTP boundary to the Gandi v5 API (the spec's §12): the bearer token, the relative
+/// <summary>The JSON HTTP boundary to the Gandi v5 API: the bearer token, the relative
 /// address resolved against the endpoint's origin, and a bounded body read. A 429 or 5xx status and a
 /// redirect raise <see cref="GandiApiException"/>; every other HTTP status is returned to the caller as a
 /// reply for its own mapping.</summary>

@@ -1,7 +1,7 @@
 namespace Renrelia.Plugins.Gandi.Api;
 
 /// <summary>A malformed response, undecodable body, 429/5xx status, or redirect; the bridge maps it into the
-/// uniform bounded retryable or TerminalFailure outcome (spec §10.2). The message never carries a host name,
+/// uniform bounded retryable or TerminalFailure outcome. The message never carries a host name,
 /// URI, path or token value.</summary>
 public sealed class GandiApiException : Exception
 {

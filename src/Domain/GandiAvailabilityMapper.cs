@@ -4,7 +4,7 @@ using Renrelia.Plugins.Gandi.Api.Wire;
 
 namespace Renrelia.Plugins.Gandi.Domain;
 
-/// <summary>The spec's §8 availability mapping: Gandi's transient error statuses map to null ("try again
+/// <summary>The availability mapping: Gandi's transient error statuses map to null ("try again
 /// later"); a status the list misses maps to "unavailable with a reason", never to an unguarded available.</summary>
 internal static class GandiAvailabilityMapper
 {

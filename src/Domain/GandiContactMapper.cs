@@ -3,7 +3,7 @@ using Renrelia.Plugins.Gandi.Api.Wire;
 
 namespace Renrelia.Plugins.Gandi.Domain;
 
-/// <summary>Translates the panel's contact model to the Gandi holder contact and back (the spec's §4).
+/// <summary>Translates the panel's contact model to the Gandi holder contact and back.
 /// The Gandi WHOIS owner is an individual or a company, decided by the organization: present means company.
 /// A contact outside the Gandi schema (over-long or control-carrying member, a country that is not a
 /// two-letter code, missing phone) is refused, so it never reaches a shared contact or a registration.</summary>

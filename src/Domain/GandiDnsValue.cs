@@ -6,7 +6,7 @@ using Renrelia.Plugins.Gandi.Api.Wire;
 
 namespace Renrelia.Plugins.Gandi.Domain;
 
-/// <summary>The panel-to-Gandi DNS mapping (the spec's §5.3): the TTL range, the per-kind value encoding, and
+/// <summary>The panel-to-Gandi DNS mapping: the TTL range, the per-kind value encoding, and
 /// the name and type encoding Gandi uses. A record that cannot be expressed in Gandi's schema
 /// (TryToGandi false) is rejected by the caller, never skipped — a silent hole in the zone is the worst outcome.</summary>
 internal static class GandiDnsValue

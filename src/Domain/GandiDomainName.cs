@@ -3,7 +3,7 @@ using System.Text.RegularExpressions;
 
 namespace Renrelia.Plugins.Gandi.Domain;
 
-/// <summary>Normalises a domain name, a glue host name, or a TLD for the Gandi contract (the spec's §11).
+/// <summary>Normalises a domain name, a glue host name, or a TLD for the Gandi contract.
 /// International names cross the wire in their ASCII (punycode, RFC 5891) form, folded to lowercase with no
 /// trailing dot; bounds are RFC 1035 length rules so a name Gandi would reject is refused up front.</summary>
 internal static partial class GandiDomainName

@@ -3,7 +3,7 @@ using Renrelia.Plugins.Gandi.Api.Wire;
 
 namespace Renrelia.Plugins.Gandi.Domain;
 
-/// <summary>Turns a Gandi price answer into the SDK's per-TLD pricing descriptor (the spec's §8 / §12): integer
+/// <summary>Turns a Gandi price answer into the SDK's per-TLD pricing descriptor: integer
 /// year counts only (1..10), base price without taxes, per-duration multiples of the base; transfer and renew
 /// included verbatim from the same answer.</summary>
 internal static class GandiPricingMapper

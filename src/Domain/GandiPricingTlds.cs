@@ -1,6 +1,6 @@
 namespace Renrelia.Plugins.Gandi.Domain;
 
-/// <summary>Parses the operator's pricing TLD whitelist (design decision, bounds in the spec's §8): a
+/// <summary>Parses the operator's pricing TLD whitelist: a
 /// comma-separated list, each entry normalised with <see cref="GandiDomainName.TryNormalizeTld"/>, present
 /// duplicates folded, at most <see cref="MaxTlds"/> entries. A blank setting is an empty whitelist; an
 /// over-long list or an unparsable entry is rejected.</summary>
