@@ -64,7 +64,7 @@ internal sealed class GandiApiClient
         // These statuses throw before the body is read, so a failed reply is never buffered.
         if (status is 429 or >= 500)
         {
-            throw new GandiApiException($"The Gandi API is busy or failed; the call is retried later.", status);
+            throw new GandiApiException("The Gandi API is busy or failed; the call is retried later.", status);
         }
 
         // A 303 is allowed through as an ordinary reply. Every other 3xx throws.

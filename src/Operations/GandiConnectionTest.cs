@@ -34,7 +34,7 @@ internal sealed class GandiConnectionTest
             // and still gets the total count.
             reply = await _api.SendAsync(
                 call,
-                GandiRequest.Get(new[] { "v5", "domain", "domains" })
+                GandiRequest.Get("v5", "domain", "domains")
                     .WithQuery("per_page", "1")
                     .ForOrganization(),
                 ct);

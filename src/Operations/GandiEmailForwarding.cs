@@ -1,7 +1,6 @@
 using System.Globalization;
 using Renrelia.Plugins.Gandi.Api;
 using Renrelia.Plugins.Gandi.Api.Wire;
-using Hostpanel.Sdk.Plugins;
 using Hostpanel.Sdk.Plugins.Enums;
 using Hostpanel.Sdk.Plugins.Registrar;
 using Hostpanel.Sdk.Plugins.Results;

@@ -1,8 +1,4 @@
-using Renrelia.Plugins.Gandi.Api;
 using Renrelia.Plugins.Gandi.Api.Wire;
-using Hostpanel.Sdk.Plugins.Contacts;
-using Hostpanel.Sdk.Plugins.Enums;
-using Hostpanel.Sdk.Plugins.Registrar;
 
 namespace Renrelia.Plugins.Gandi.Operations;
 

@@ -2,7 +2,6 @@ using Hostpanel.Sdk.Plugins.Enums;
 using Hostpanel.Sdk.Plugins.Results;
 using Renrelia.Plugins.Gandi.Api;
 using System.Net;
-using System.Text.Json;
 
 namespace Renrelia.Plugins.Gandi.Operations;
 
