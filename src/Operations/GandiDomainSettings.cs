@@ -42,9 +42,9 @@ internal sealed class GandiDomainSettings
             call,
             GandiRequest.Get(["v5", "domain", "domains", fqdn, "nameservers"]),
             ct);
-        var held = GandiReplies.ActionFailure(reply);
-        if (held is not null)
-            return held;
+        var failure = GandiReplies.ActionFailure(reply);
+        if (failure is not null)
+            return failure;
 
         // PUT replaces the whole list, so compare as sets before touching
         // the zone.
@@ -72,9 +72,9 @@ internal sealed class GandiDomainSettings
             call,
             GandiRequest.Get(["v5", "domain", "domains", fqdn]),
             ct);
-        var held = GandiReplies.ActionFailure(reply);
-        if (held is not null)
-            return held;
+        var failure = GandiReplies.ActionFailure(reply);
+        if (failure is not null)
+            return failure;
 
         // A missing status list counts as unlocked, so requesting an unlock on such a domain
         // answers already set.
@@ -97,9 +97,9 @@ internal sealed class GandiDomainSettings
             call,
             GandiRequest.Get(["v5", "domain", "domains", fqdn]),
             ct);
-        var held = GandiReplies.ActionFailure(reply);
-        if (held is not null)
-            return held;
+        var failure = GandiReplies.ActionFailure(reply);
+        if (failure is not null)
+            return failure;
 
         // A missing autorenew block compares unequal to both true and false, so the domain is
         // always written.
@@ -124,9 +124,9 @@ internal sealed class GandiDomainSettings
             call,
             GandiRequest.Get(["v5", "domain", "domains", fqdn]),
             ct);
-        var held = GandiReplies.ReadFailure<RegistrarEppCode>(reply);
-        if (held is not null)
-            return held;
+        var failure = GandiReplies.ReadFailure<RegistrarEppCode>(reply);
+        if (failure is not null)
+            return failure;
 
         var code = reply.Read<GandiDomainInfo>().AuthInfo;
         // A null or empty AuthInfo answers NotSupported, never an empty code.
@@ -145,9 +145,9 @@ internal sealed class GandiDomainSettings
             call,
             GandiRequest.Get(["v5", "domain", "domains", fqdn, "contacts"]),
             ct);
-        var held = GandiReplies.ReadFailure<RegistrarContact>(reply);
-        if (held is not null)
-            return held;
+        var failure = GandiReplies.ReadFailure<RegistrarContact>(reply);
+        if (failure is not null)
+            return failure;
 
         // A missing owner throws GandiApiException rather than returning a refusal.
         var owner = reply.Read<GandiContacts>().Owner
@@ -181,9 +181,9 @@ internal sealed class GandiDomainSettings
             call,
             GandiRequest.Get(["v5", "domain", "domains", fqdn, "contacts"]),
             ct);
-        var held = GandiReplies.ActionFailure(reply);
-        if (held is not null)
-            return held;
+        var failure = GandiReplies.ActionFailure(reply);
+        if (failure is not null)
+            return failure;
 
         var current = reply.Read<GandiContacts>();
         var heldOwner = current.Owner
@@ -249,9 +249,9 @@ internal sealed class GandiDomainSettings
             call,
             GandiRequest.Get(["v5", "domain", "domains", fqdn]),
             ct);
-        var held = GandiReplies.ReadFailure<RegistrarWhois>(reply);
-        if (held is not null)
-            return held;
+        var failure = GandiReplies.ReadFailure<RegistrarWhois>(reply);
+        if (failure is not null)
+            return failure;
 
         var dates = reply.Read<GandiDomainInfo>().Dates;
         // A domain lacking either date throws rather than producing a partial overview.
@@ -265,9 +265,9 @@ internal sealed class GandiDomainSettings
             GandiRequest.Get(["v5", "domain", "domains", fqdn, "contacts"]),
             ct);
         // Either failed read ends the overview with that read's failure.
-        held = GandiReplies.ReadFailure<RegistrarWhois>(contacts);
-        if (held is not null)
-            return held;
+        failure = GandiReplies.ReadFailure<RegistrarWhois>(contacts);
+        if (failure is not null)
+            return failure;
         var owner = contacts.Read<GandiContacts>().Owner;
         // Only a null OrgName falls back to the name parts, and blank parts are dropped. For
         // example, Given "Ada" with no Family gives "Ada", and no owner at all gives an empty
